@@ -1,10 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Burst.Backend;
 using Burst.Compiler.IL;
 using Burst.Compiler.IL.Aot;
 using Burst.Compiler.IL.Diagnostics;
+using Burst.Compiler.IL.Helpers;
 using Burst.Options;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using OptionSet = Burst.Options.OptionSet;
 using OptionUtil = Burst.Options.OptionUtil;
 
@@ -260,8 +270,8 @@ namespace Burst.Bcl
                     debugWriter.WriteLine("--execute-method-name==" + ExecuteMethodNameToFind);
                 }
 
-                // Only non-StaticLibrary modes are written.
-                if (OutputMode != BclOutputMode.StaticLibrary)
+                // Only non-SingleLibrary modes are written.
+                if (OutputMode != BclOutputMode.SingleLibrary)
                 {
                     debugWriter.WriteLine($"--{"output-mode="}={OutputMode}");
                 }
@@ -345,6 +355,451 @@ namespace Burst.Bcl
             // If Timings is null, string concatenation adds nothing, so only the header is
             // returned.
             return header + Timings;
+        }
+    }
+
+    /// <summary>
+    /// Picks the methods to compile out of the assemblies, has them compiled and linked, and patches the
+    /// assemblies to call the native code.
+    /// </summary>
+    public class BclApp
+    {
+        private static readonly DiagnosticDescriptor MissingMonoPInvokeCallback = new DiagnosticDescriptor("BCL0001", LogMessageType.Warning);
+
+        private readonly BclOptions _options;
+        private readonly AssemblyResolver _resolver = new AssemblyResolver();
+        private readonly Dictionary<string, AssemblyDefinition> _assemblies = new Dictionary<string, AssemblyDefinition>();
+
+        public BclApp(BclOptions options)
+        {
+            _options = options;
+            foreach (var folder in options.Groups.SelectMany(g => g.AssemblyFolders).Concat(options.AssemblyFolders).Distinct())
+            {
+                _resolver.AddSearchDirectory(folder);
+            }
+        }
+
+        public void ValidateExternalToolChain()
+        {
+            AotLinker.ValidateToolChain(_options);
+        }
+
+        public string DetermineLLVMBackend()
+        {
+            return Backends.RequiredBy(_options.Platform);
+        }
+
+        public List<LibraryCompilationRequest> GetMethodsToCompile()
+        {
+            var groups = (_options.Groups.Count > 0 ? _options.Groups : new List<BclOptions> { _options }).Select(o => new MethodGroup(o)).ToList();
+            foreach (var group in groups)
+            {
+                var options = group.Options;
+                foreach (var typeName in options.Types)
+                {
+                    var type = options.Assemblies.Select(ReadAssembly).SelectMany(a => a.MainModule.GetTypes()).FirstOrDefault(t => t.FullName == typeName)
+                               ?? throw new BclAppException($"Type `{typeName}` not found in assemblies: {string.Join(";", options.Assemblies)}");
+                    foreach (var method in type.Methods.Where(m => m.IsPublic && m.IsStatic && !m.IsConstructor))
+                    {
+                        group.Add(method, null, null);
+                    }
+                }
+
+                if (options.Methods.Count == 0) continue;
+                var candidates = new Dictionary<string, (MethodReference Method, TypeReference Type)>();
+                foreach (var module in options.AssemblyFolders.SelectMany(f => Directory.GetFiles(f, "*.dll")).Select(ReadAssembly).Select(a => a.MainModule))
+                {
+                    foreach (var candidate in module.GetTypes().SelectMany(t => t.Methods).Select(m => ((MethodReference) m, (TypeReference) null)).Concat(FindJobEntries(module, options.ExecuteMethodNameToFind)))
+                    {
+                        candidates.TryAdd(CecilInterop.EncodeMethodToString(FullyResolve(candidate.Item1)), candidate);
+                    }
+                }
+
+                foreach (var methodName in options.Methods)
+                {
+                    // Name[--Hash]: the hash, even an empty one, becomes the link name.
+                    var separator = methodName.IndexOf("--", StringComparison.Ordinal);
+                    var name = separator < 0 ? methodName : methodName.Substring(0, separator);
+                    if (!candidates.TryGetValue(name, out var found))
+                    {
+                        throw new BclAppException($"Method `{name}` not found in assembly folders: {string.Join(";", options.AssemblyFolders)}");
+                    }
+
+                    group.Add(found.Method, found.Type, separator < 0 ? null : methodName.Substring(separator + 2));
+                }
+            }
+
+            if (_options.RootAssemblies.Count > 0)
+            {
+                var rootGroup = groups.FirstOrDefault(g => g.Options == _options);
+                if (rootGroup == null)
+                {
+                    rootGroup = new MethodGroup(_options);
+                    groups.Add(rootGroup);
+                }
+
+                var scanned = new HashSet<string>();
+                var pending = new Queue<AssemblyDefinition>(_options.RootAssemblies.Select(ReadAssembly));
+                while (pending.Count > 0)
+                {
+                    var assembly = pending.Dequeue();
+                    if (!scanned.Add(assembly.FullName)) continue;
+                    foreach (var module in assembly.Modules)
+                    {
+                        foreach (var method in module.GetTypes().SelectMany(t => t.Methods).Where(m => m.IsStatic && HasAttribute(m, "BurstCompileAttribute")))
+                        {
+                            if (_options.PrintMessageOnMonoPInvokeAttributeMissing && !HasAttribute(method, "MonoPInvokeCallbackAttribute"))
+                            {
+                                _options.DynamicDiagnostic?.Invoke(new DiagnosticMessage(MissingMonoPInvokeCallback, method, $"The function `{method.FullName}` is missing MonoPInvokeCallbackAttribute"));
+                            }
+
+                            rootGroup.Add(method, null, null);
+                        }
+
+                        if (!_options.OnlyStaticMethods)
+                        {
+                            foreach (var (method, job) in FindJobEntries(module, _options.ExecuteMethodNameToFind))
+                            {
+                                rootGroup.Add(method, job, null);
+                            }
+                        }
+
+                        if (!_options.IncludeRootAssemblyReferences) continue;
+                        foreach (var reference in module.AssemblyReferences)
+                        {
+                            try
+                            {
+                                pending.Enqueue(_resolver.Resolve(reference));
+                            }
+                            catch (AssemblyResolutionException)
+                            {
+                                // A reference that can't be found holds nothing to compile here.
+                            }
+                        }
+                    }
+                }
+            }
+
+            if (groups.All(g => g.Methods.Count == 0) && !_options.AlwaysCreateOutput)
+            {
+                return new List<LibraryCompilationRequest>();
+            }
+
+            if (_options.OutputMode == BclOutputMode.LibraryPerJob)
+            {
+                return groups.SelectMany(g => g.Methods.Select(m =>
+                {
+                    var group = new MethodGroup(g.Options);
+                    group.Methods.Add(m);
+                    return new LibraryCompilationRequest("_" + m.LinkName, new List<MethodGroup> { group });
+                })).ToList();
+            }
+
+            return new List<LibraryCompilationRequest> { new LibraryCompilationRequest("", groups) };
+        }
+
+        /// <summary>
+        /// A method of a generic instance type comes back with the type's generic parameters replaced by its
+        /// arguments in the return and parameter types; any other method comes back as it is.
+        /// </summary>
+        public static MethodReference FullyResolve(MethodReference method)
+        {
+            if (!(method.DeclaringType is GenericInstanceType instance)) return method;
+            var resolved = new MethodReference(method.Name, ReplaceGenericParameters(method.ReturnType, instance), instance)
+            {
+                HasThis = method.HasThis,
+                ExplicitThis = method.ExplicitThis,
+                CallingConvention = method.CallingConvention,
+            };
+            foreach (var parameter in method.Parameters)
+            {
+                resolved.Parameters.Add(new ParameterDefinition(parameter.Name, parameter.Attributes, ReplaceGenericParameters(parameter.ParameterType, instance)));
+            }
+
+            return resolved;
+        }
+
+        public BclResult CompileAndLink(List<LibraryCompilationRequest> requests)
+        {
+            var chunkSize = _options.ChunkSize;
+            var mostChunks = requests.Select(r => (r.MethodGroups.Sum(g => g.Methods.Count) + chunkSize - 1) / chunkSize).DefaultIfEmpty(1).Max();
+            var result = new BclResult(Math.Max(1, Math.Min(Environment.ProcessorCount, mostChunks)));
+            foreach (var request in requests)
+            {
+                var total = Stopwatch.StartNew();
+                var libraryPath = _options.GetObjectOutputPath(request.NameSuffix);
+                foreach (var group in request.MethodGroups)
+                {
+                    group.LibraryName = Path.GetFileNameWithoutExtension(libraryPath);
+                    group.ExportedFunctions.AddRange(group.Methods.Select(m => new ExportedFunction(m.MethodReference, m.LinkName)));
+                }
+
+                string cacheFolder = null;
+                if (_options.CacheDirectory != null)
+                {
+                    var key = new StringWriter();
+                    foreach (var group in request.MethodGroups)
+                    {
+                        group.Options.DumpTo(key);
+                        foreach (var method in group.Methods)
+                        {
+                            key.WriteLine($"{CecilInterop.EncodeMethodToString(FullyResolve(method.MethodReference))} {method.LinkName} {method.MethodReference.Module.Mvid}");
+                        }
+                    }
+
+                    cacheFolder = Path.Combine(_options.CacheDirectory, Hash(key.ToString()));
+                    if (Directory.Exists(cacheFolder))
+                    {
+                        var cached = Directory.GetFiles(cacheFolder).OrderBy(f => Path.GetExtension(f) != Path.GetExtension(libraryPath))
+                            .Select(f => new AotLinkOutput(CopyFile(f, Path.ChangeExtension(libraryPath, Path.GetExtension(f))))).ToList();
+                        result.LibraryResults.Add(new BclLibraryResult(request, cached, TimeSpan.Zero, TimeSpan.Zero, total.Elapsed, true));
+                        continue;
+                    }
+                }
+
+                // Cecil's lookups are made here, on one thread; the chunks then compile in parallel.
+                var functions = request.MethodGroups.SelectMany(g => g.Methods.Select(m => (FullyResolve(m.MethodReference), m.MethodReference.Resolve(), m.LinkName, g.Options.FloatPrecision))).ToList();
+                var chunks = functions.Chunk(chunkSize).ToList();
+                var timings = new NativeCompilerTimings();
+                var objectFolder = Directory.CreateTempSubdirectory("bcl").FullName;
+                var objects = chunks.Select((_, i) => Path.Combine(objectFolder, i + ".o")).ToList();
+                try
+                {
+                    Parallel.For(0, chunks.Count, new ParallelOptions { MaxDegreeOfParallelism = result.UsedThreads }, i => AotCompiler.Compile(_options, chunks[i], objects[i], timings));
+                }
+                catch (AggregateException e)
+                {
+                    ExceptionDispatchInfo.Capture(e.InnerExceptions[0]).Throw();
+                }
+
+                var compileAndWrite = total.Elapsed;
+                List<AotLinkOutput> outputs;
+                if (_options.NoLink)
+                {
+                    File.WriteAllLines(libraryPath, objects.SelectMany(File.ReadLines));
+                    outputs = new List<AotLinkOutput> { new AotLinkOutput(libraryPath) };
+                }
+                else
+                {
+                    outputs = AotLinker.Link(_options, objects, request.NameSuffix, timings);
+                }
+
+                Directory.Delete(objectFolder, true);
+                if (cacheFolder != null)
+                {
+                    Directory.CreateDirectory(cacheFolder);
+                    outputs.ForEach(o => CopyFile(o.Path, Path.Combine(cacheFolder, Path.GetFileName(o.Path))));
+                }
+
+                result.LibraryResults.Add(new BclLibraryResult(request, outputs, compileAndWrite, total.Elapsed - compileAndWrite, total.Elapsed, false, timings));
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Gives each exported static non-generic method with a body a `static extern` twin imported from its
+        /// library under its link name, and makes its body a call of the twin.
+        /// </summary>
+        public void ProducePatchedAssemblies(List<MethodGroup> groups)
+        {
+            var folder = _options.PatchedAssembliesOutputFolder;
+            if (string.IsNullOrEmpty(folder)) return;
+            var changed = new HashSet<AssemblyDefinition>();
+            foreach (var group in groups)
+            {
+                foreach (var function in group.ExportedFunctions)
+                {
+                    if (!(function.Method is MethodDefinition method) || !method.IsStatic || method.HasGenericParameters || method.DeclaringType.HasGenericParameters || !method.HasBody) continue;
+                    var library = string.IsNullOrEmpty(_options.PinvokeNameToPatch) ? group.LibraryName : _options.PinvokeNameToPatch;
+                    var moduleReference = method.Module.ModuleReferences.FirstOrDefault(m => m.Name == library);
+                    if (moduleReference == null)
+                    {
+                        moduleReference = new ModuleReference(library);
+                        method.Module.ModuleReferences.Add(moduleReference);
+                    }
+
+                    var twin = new MethodDefinition(method.Name + "_native", MethodAttributes.Private | MethodAttributes.Static | MethodAttributes.HideBySig | MethodAttributes.PInvokeImpl, method.ReturnType)
+                    {
+                        ImplAttributes = MethodImplAttributes.PreserveSig,
+                        PInvokeInfo = new PInvokeInfo(PInvokeAttributes.CallConvWinapi, function.LinkName, moduleReference),
+                    };
+                    method.DeclaringType.Methods.Add(twin);
+                    method.Body = new MethodBody(method);
+                    var il = method.Body.GetILProcessor();
+                    foreach (var parameter in method.Parameters)
+                    {
+                        twin.Parameters.Add(new ParameterDefinition(parameter.Name, parameter.Attributes, parameter.ParameterType));
+                        il.Emit(OpCodes.Ldarg, parameter);
+                    }
+
+                    il.Emit(OpCodes.Call, twin);
+                    il.Emit(OpCodes.Ret);
+                    changed.Add(method.Module.Assembly);
+                }
+            }
+
+            Directory.CreateDirectory(folder);
+            foreach (var assembly in changed)
+            {
+                assembly.Write(Path.Combine(folder, Path.GetFileName(assembly.MainModule.FileName)));
+            }
+        }
+
+        /// <summary>Reads an input assembly once, with its symbols when a pdb lies beside it or in a --pdb-search-paths folder.</summary>
+        private AssemblyDefinition ReadAssembly(string path)
+        {
+            path = Path.GetFullPath(path);
+            if (_assemblies.TryGetValue(path, out var assembly)) return assembly;
+            var folder = Path.GetDirectoryName(path);
+            if (!_resolver.GetSearchDirectories().Contains(folder)) _resolver.AddSearchDirectory(folder);
+            var pdb = _options.PdbSearchPaths.Prepend(folder).Select(p => Path.Combine(p, Path.GetFileNameWithoutExtension(path) + ".pdb")).FirstOrDefault(File.Exists);
+            assembly = AssemblyDefinition.ReadAssembly(path, new ReaderParameters
+            {
+                AssemblyResolver = _resolver,
+                ReadSymbols = pdb != null,
+                SymbolStream = pdb != null ? File.OpenRead(pdb) : null,
+            });
+            _resolver.Register(assembly);
+            _assemblies[path] = assembly;
+            return assembly;
+        }
+
+        /// <summary>The entry `Producer&lt;Job&gt;.executeMethodName` of each [BurstCompile] struct whose interface names its producer.</summary>
+        private static IEnumerable<(MethodReference Method, TypeReference Job)> FindJobEntries(ModuleDefinition module, string executeMethodName)
+        {
+            foreach (var job in module.GetTypes().Where(t => t.IsValueType && HasAttribute(t, "BurstCompileAttribute")))
+            {
+                foreach (var producerType in job.Interfaces.SelectMany(i => i.InterfaceType.Resolve()?.CustomAttributes ?? Enumerable.Empty<CustomAttribute>()).Where(a => a.AttributeType.Name == "JobProducerTypeAttribute"))
+                {
+                    var producer = ((TypeReference) producerType.ConstructorArguments[0].Value).Resolve();
+                    var execute = producer?.Methods.FirstOrDefault(m => m.Name == executeMethodName);
+                    if (execute == null) continue;
+                    var instance = new GenericInstanceType(module.ImportReference(producer));
+                    instance.GenericArguments.Add(job);
+                    var entry = new MethodReference(execute.Name, execute.ReturnType, instance) { HasThis = execute.HasThis };
+                    foreach (var parameter in execute.Parameters)
+                    {
+                        entry.Parameters.Add(new ParameterDefinition(parameter.Name, parameter.Attributes, parameter.ParameterType));
+                    }
+
+                    yield return (entry, job);
+                }
+            }
+        }
+
+        private static TypeReference ReplaceGenericParameters(TypeReference type, GenericInstanceType instance)
+        {
+            switch (type)
+            {
+                case GenericParameter parameter when parameter.Type == GenericParameterType.Type:
+                    return instance.GenericArguments[parameter.Position];
+                case ByReferenceType byReference:
+                    return new ByReferenceType(ReplaceGenericParameters(byReference.ElementType, instance));
+                case PointerType pointer:
+                    return new PointerType(ReplaceGenericParameters(pointer.ElementType, instance));
+                case ArrayType array:
+                    return new ArrayType(ReplaceGenericParameters(array.ElementType, instance), array.Rank);
+                case GenericInstanceType generic:
+                    var replaced = new GenericInstanceType(generic.ElementType);
+                    foreach (var argument in generic.GenericArguments)
+                    {
+                        replaced.GenericArguments.Add(ReplaceGenericParameters(argument, instance));
+                    }
+
+                    return replaced;
+                default:
+                    return type;
+            }
+        }
+
+        private static bool HasAttribute(ICustomAttributeProvider provider, string name)
+        {
+            return provider.CustomAttributes.Any(a => a.AttributeType.Name == name);
+        }
+
+        private static string Hash(string text)
+        {
+            return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)), 0, 16);
+        }
+
+        private static string CopyFile(string from, string to)
+        {
+            File.Copy(from, to, true);
+            return to;
+        }
+
+        private sealed class AssemblyResolver : DefaultAssemblyResolver
+        {
+            public void Register(AssemblyDefinition assembly)
+            {
+                RegisterAssembly(assembly);
+            }
+        }
+
+        public sealed class LibraryCompilationRequest
+        {
+            public LibraryCompilationRequest(string nameSuffix, List<MethodGroup> methodGroups)
+            {
+                NameSuffix = nameSuffix;
+                MethodGroups = methodGroups;
+            }
+
+            public string NameSuffix { get; }
+
+            public List<MethodGroup> MethodGroups { get; }
+        }
+
+        public sealed class MethodGroup
+        {
+            public MethodGroup(BclOptions options)
+            {
+                Options = options;
+            }
+
+            public BclOptions Options { get; }
+
+            public List<MethodToCompile> Methods { get; } = new List<MethodToCompile>();
+
+            public List<ExportedFunction> ExportedFunctions { get; } = new List<ExportedFunction>();
+
+            /// <summary>The file name, without extension, of the library the group is compiled into.</summary>
+            public string LibraryName { get; set; }
+
+            /// <summary>The link name is the given hash, else the method prefix and a hash of the encoded method.</summary>
+            public void Add(MethodReference method, TypeReference type, string linkName)
+            {
+                Methods.Add(new MethodToCompile(method, type, linkName ?? Options.MethodPrefix + Hash(CecilInterop.EncodeMethodToString(FullyResolve(method)))));
+            }
+        }
+
+        public sealed class MethodToCompile
+        {
+            public MethodToCompile(MethodReference methodReference, TypeReference typeReference, string linkName)
+            {
+                MethodReference = methodReference;
+                TypeReference = typeReference;
+                LinkName = linkName;
+            }
+
+            public MethodReference MethodReference { get; }
+
+            public TypeReference TypeReference { get; }
+
+            public string LinkName { get; }
+        }
+
+        public sealed class ExportedFunction
+        {
+            public ExportedFunction(MethodReference method, string linkName)
+            {
+                Method = method;
+                LinkName = linkName;
+            }
+
+            public MethodReference Method { get; }
+
+            public string LinkName { get; }
         }
     }
 }

@@ -137,7 +137,7 @@ namespace Burst.Bcl
                 optionSet.Add("help", "Show Help", help => showHelp = help != null);
                 try
                 {
-                    options.Configure(args, null);
+                    options.Configure(args, optionSet);
                     if (options.LogTimings)
                     {
                         Console.WriteLine($"Options processed in:           {clock.ElapsedMilliseconds,7:0}ms");
@@ -253,6 +253,8 @@ namespace Burst.Bcl
                 }
                 catch (CompilerAbortException)
                 {
+                    // Exit skips the using block, so the queued diagnostics are printed first.
+                    diagPrinter.Dispose();
                     Environment.Exit(1);
                 }
                 catch (Exception e)
