@@ -202,8 +202,9 @@ namespace Burst.Bcl.Tests
         public void AManagedTypeInASignatureIsAnError()
         {
             var folder = NewFolder();
-            var (code, _, error) = Compile(folder, $"--assembly={folder}/example.dll", "--type=Example.TextFunctions");
+            var (code, output, error) = Compile(folder, $"--assembly={folder}/example.dll", "--type=Example.TextFunctions");
             Assert.Equal(1, code);
+            Assert.DoesNotContain("unexpected", output);
             Assert.Contains("Example.cs(", error);
             Assert.Contains("error", error);
             Assert.Contains("Example.TextFunctions::Length(System.String)", error);
