@@ -55,7 +55,7 @@ namespace Burst.Bcl
 
         public List<string> AssemblyFolders { get; private set; }
 
-        public List<string> RootAssemblies { get; }
+        public List<string> RootAssemblies { get; private set; }
 
         public List<string> Types { get; private set; }
 
@@ -114,6 +114,7 @@ namespace Burst.Bcl
             var options = (BclOptions) base.Clone();
             options.Methods = new List<string>(Methods);
             options.AssemblyFolders = new List<string>(AssemblyFolders);
+            options.RootAssemblies = new List<string>(RootAssemblies);
             options.Types = new List<string>(Types);
             options.Assemblies = new List<string>(Assemblies);
             options.PdbSearchPaths = new List<string>(PdbSearchPaths);
@@ -194,7 +195,8 @@ namespace Burst.Bcl
 
         /// <summary>
         /// Writes the settings back out as command-line options. A group writes a --group marker,
-        /// the base options and its own methods. Shared settings are written only at top level.
+        /// the base options and its own methods and types. Shared settings and the groups are
+        /// written only at top level.
         /// </summary>
         public override void DumpTo(TextWriter debugWriter)
         {
@@ -203,6 +205,11 @@ namespace Burst.Bcl
             foreach (var method in Methods)
             {
                 debugWriter.WriteLine("--method=" + method);
+            }
+
+            foreach (var type in Types)
+            {
+                debugWriter.WriteLine("--type=" + type);
             }
 
             if (!isGroup)
@@ -214,17 +221,12 @@ namespace Burst.Bcl
 
                 if (!IncludeRootAssemblyReferences)
                 {
-                    debugWriter.WriteLine("--include-root-assembly-references==false");
+                    debugWriter.WriteLine("--include-root-assembly-references=false");
                 }
 
                 foreach (var assemblyFolder in AssemblyFolders)
                 {
                     debugWriter.WriteLine("--assembly-folder=" + assemblyFolder);
-                }
-
-                foreach (var type in Types)
-                {
-                    debugWriter.WriteLine("--type=" + type);
                 }
 
                 foreach (var assemblyPath in Assemblies)
@@ -262,32 +264,30 @@ namespace Burst.Bcl
 
                 if (MethodPrefix != "")
                 {
-                    debugWriter.WriteLine("--method-prefix==" + MethodPrefix);
+                    debugWriter.WriteLine("--method-prefix=" + MethodPrefix);
                 }
 
                 if (ExecuteMethodNameToFind != "Execute")
                 {
-                    debugWriter.WriteLine("--execute-method-name==" + ExecuteMethodNameToFind);
+                    debugWriter.WriteLine("--execute-method-name=" + ExecuteMethodNameToFind);
                 }
 
                 // Only non-SingleLibrary modes are written.
                 if (OutputMode != BclOutputMode.SingleLibrary)
                 {
-                    debugWriter.WriteLine($"--{"output-mode="}={OutputMode}");
+                    debugWriter.WriteLine($"--{"output-mode"}={OutputMode}");
                 }
 
                 if (!AlwaysCreateOutput)
                 {
-                    debugWriter.WriteLine($"--{"always-create-output="}={AlwaysCreateOutput}");
+                    debugWriter.WriteLine($"--{"always-create-output"}={AlwaysCreateOutput}");
                 }
 
                 if (CacheDirectory != null)
                 {
                     debugWriter.WriteLine("--cache-directory=" + CacheDirectory);
                 }
-            }
-            else
-            {
+
                 foreach (var group in Groups)
                 {
                     group.DumpTo(debugWriter);

@@ -239,9 +239,8 @@ namespace Burst.Bcl
                         BuildTheThing(options, ref clock);
                         options.LogTimings = saveTimings;
                         options.Warmup = false;
-                        // Reset leaves the stopwatch stopped at zero; the timer BuildTheThing
-                        // starts itself still measures the real pass.
-                        clock.Reset();
+                        // Restart so the real pass times its first step from here.
+                        clock.Restart();
                     }
 
                     BuildTheThing(options, ref clock);

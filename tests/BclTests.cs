@@ -177,6 +177,18 @@ namespace Burst.Bcl.Tests
         }
 
         [Fact]
+        public void AListingBlocksOptionsParseAgainWithItsGroups()
+        {
+            var folder = NewFolder();
+            Compile(folder, $"--assembly={folder}/example.dll", "--type=Example.MathFunctions", "--group", $"--root-assembly={folder}/example.dll",
+                "--include-root-assembly-references=false", "--output-mode=LibraryPerJob", "--always-create-output=false");
+            var rootBlock = File.ReadAllText($"{folder}/lib.txt").Split("\n\n")[3].Split('\n');
+            var (code, output, _) = Bcl(rootBlock.Skip(1).SkipLast(1).Append("--only-list-methods").ToArray());
+            Assert.Equal(0, code);
+            Assert.Equal(new[] { Add, Lerp, Square, Add, Lerp, AddJob, ScaleJob }, Listed(output));
+        }
+
+        [Fact]
         public void OutputKindsFollowTargetsPlatformDebugAndNoLink()
         {
             var folder = NewFolder();
