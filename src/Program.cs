@@ -117,8 +117,6 @@ namespace Burst.Bcl
 
         private static void Main(string[] args)
         {
-            // This value is saved but not read again in the code shown.
-            var originalForegroundColor = Console.ForegroundColor;
             var clock = Stopwatch.StartNew();
             using (var diagPrinter = DiagnosticPrinterTask.Create())
             {
@@ -141,7 +139,7 @@ namespace Burst.Bcl
                     if (options.LogTimings)
                     {
                         Console.WriteLine($"Options processed in:           {clock.ElapsedMilliseconds,7:0}ms");
-                        clock = System.Diagnostics.Stopwatch.StartNew();
+                        clock = Stopwatch.StartNew();
                     }
 
                     // Auto is the initial Target, so an explicit CPU target is required before
@@ -198,7 +196,7 @@ namespace Burst.Bcl
                 if (options.LogTimings)
                 {
                     Console.WriteLine($"UpdateObjectFormatFromPlatform: {clock.ElapsedMilliseconds,7:0}ms");
-                    clock = System.Diagnostics.Stopwatch.StartNew();
+                    clock = Stopwatch.StartNew();
                 }
 
                 // Toolchain validation is a separate mode: it always exits, with 1 on failure and
@@ -292,7 +290,7 @@ namespace Burst.Bcl
         /// </summary>
         private static void BuildTheThing(BclOptions options, ref Stopwatch individualTimer)
         {
-            Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            Stopwatch clock = Stopwatch.StartNew();
             var app = new BclApp(options);
             if (options.LogTimings)
             {
