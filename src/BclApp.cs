@@ -275,12 +275,12 @@ namespace Burst.Bcl
                 // Only non-SingleLibrary modes are written.
                 if (OutputMode != BclOutputMode.SingleLibrary)
                 {
-                    debugWriter.WriteLine($"--{"output-mode"}={OutputMode}");
+                    debugWriter.WriteLine($"--output-mode={OutputMode}");
                 }
 
                 if (!AlwaysCreateOutput)
                 {
-                    debugWriter.WriteLine($"--{"always-create-output"}={AlwaysCreateOutput}");
+                    debugWriter.WriteLine($"--always-create-output={AlwaysCreateOutput}");
                 }
 
                 if (CacheDirectory != null)
