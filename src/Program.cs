@@ -422,23 +422,23 @@ namespace Burst.Bcl
 
                 // The listing goes next to the object output with a .txt extension, e.g. an output
                 // path ending in lib.o gives lib.txt.
-                using (var paraMethodFile = new StreamWriter(Path.ChangeExtension(options.GetObjectOutputPath(null), ".txt")))
+                using (var methodListFile = new StreamWriter(Path.ChangeExtension(options.GetObjectOutputPath(null), ".txt")))
                 {
                     foreach (var request in libraryRequest)
                     {
                         // Each request gets a block named from the output file name plus its
                         // suffix, followed by a blank line.
-                        paraMethodFile.WriteLine("Library: " + Path.GetFileNameWithoutExtension(options.GetObjectOutputPath(null)) + request.NameSuffix);
+                        methodListFile.WriteLine("Library: " + Path.GetFileNameWithoutExtension(options.GetObjectOutputPath(null)) + request.NameSuffix);
                         foreach (var methodGroup in request.MethodGroups)
                         {
-                            methodGroup.Options.DumpTo(paraMethodFile);
+                            methodGroup.Options.DumpTo(methodListFile);
                             foreach (var method in methodGroup.ExportedFunctions)
                             {
                                 var methodWithGenericsResolved = BclApp.FullyResolve(method.Method);
                                 // Each line holds the encoded method, then "--", then the link
                                 // name, matching the --method=<Name--Hash> form shown in the usage
                                 // text.
-                                paraMethodFile.WriteLine("--method=" + CecilInterop.EncodeMethodToString(methodWithGenericsResolved) + "--" + method.LinkName);
+                                methodListFile.WriteLine("--method=" + CecilInterop.EncodeMethodToString(methodWithGenericsResolved) + "--" + method.LinkName);
 
                                 if (options.Verbose)
                                 {
@@ -453,7 +453,7 @@ namespace Burst.Bcl
                             }
                         }
 
-                        paraMethodFile.WriteLine();
+                        methodListFile.WriteLine();
                     }
                 }
             }
