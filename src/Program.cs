@@ -38,7 +38,7 @@ namespace Burst.Bcl
             public static DiagnosticPrinterTask Create()
             {
                 var backgroundTaskDiagnosticQueue = new BlockingCollection<DiagnosticMessage>();
-                var backgroundTaskCancellationToken = new CancellationTokenSource();
+                var backgroundTaskCancellationTokenSource = new CancellationTokenSource();
                 // The task is created and then started explicitly so the struct can hold it; it
                 // runs until Dispose cancels the token.
                 var task = new Task(() =>
@@ -50,7 +50,7 @@ namespace Burst.Bcl
                         {
                             // Blocks until a message arrives or the token is cancelled;
                             // cancellation is the only way out of this loop.
-                            msg = backgroundTaskDiagnosticQueue.Take(backgroundTaskCancellationToken.Token);
+                            msg = backgroundTaskDiagnosticQueue.Take(backgroundTaskCancellationTokenSource.Token);
                         }
                         catch (OperationCanceledException)
                         {
@@ -71,7 +71,7 @@ namespace Burst.Bcl
 
                 task.Start();
 
-                return new DiagnosticPrinterTask(backgroundTaskDiagnosticQueue, backgroundTaskCancellationToken, task);
+                return new DiagnosticPrinterTask(backgroundTaskDiagnosticQueue, backgroundTaskCancellationTokenSource, task);
             }
 
             public void Add(DiagnosticMessage message)
